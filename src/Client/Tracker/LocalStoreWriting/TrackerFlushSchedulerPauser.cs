@@ -1,0 +1,6 @@
+namespace ManicTime.Client.Tracker.LocalStoreWriting
+{
+    public class TrackerFlushSchedulerPauser
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace ManicTime.Client.Tracker.TimelineCommandGenerators.Commands
+{
+    public enum TimelineCommandType
+    {
+        Activity,
+        ComputerUsage
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.ServiceLocation
+{
+    public interface IServiceLocator
+    {
+        T GetInstance<T>();
+    }
+}
