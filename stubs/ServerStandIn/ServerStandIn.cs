@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace ServerStandIn
@@ -23,20 +22,8 @@ namespace ServerStandIn
                 Environment.Exit(2);
             }
             var listener = Start(args[0], args[1]);
-            Console.WriteLine("Listening on " + args[1] + "; end stdin or press Ctrl+C to stop.");
-
-            var stop = new ManualResetEventSlim();
-            Console.CancelKeyPress += (sender, e) =>
-            {
-                e.Cancel = true;
-                stop.Set();
-            };
-            Task.Run(() =>
-            {
-                Console.In.ReadToEnd();
-                stop.Set();
-            });
-            stop.Wait();
+            Console.WriteLine("Listening on " + args[1] + "; end standard input to stop.");
+            Console.In.ReadToEnd();
             listener.Stop();
         }
 
