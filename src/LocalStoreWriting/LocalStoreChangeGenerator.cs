@@ -263,7 +263,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 				// change we saw, so paging must resume where the new log continues from.
 				if (cachedTimeline.GetLastChangeId() != null && cachedTimeline.PrivateChangeLogKey != null && cachedTimeline.PrivateChangeLogKey != timeline.PrivateChangeLogKey && !(await _timelineService.TimelineContainsChangeAsync(timeline.TimelineKey, cachedTimeline.GetLastChangeId(), cancellationToken).ConfigureAwait(false)))
 				{
-					fetchChangesAfterSequence = cachedTimeline.PrivateChangeLog.ContinuesFrom;
+					fetchChangesAfterSequence = timeline.PrivateChangeLog.ContinuesFrom;
 					activityCache = _activityCache[timeline.TimelineKey];
 					foreach (var kv in activityCache.GetAll())
 					{

@@ -73,6 +73,19 @@ namespace TrackerStorage.Tests
         }
 
         [Fact]
+        public async Task TimelinesTheDeviceAlsoHasAreNotAddedTwice()
+        {
+            var tracker = await StartAsync();
+            await TakeoverAsync(tracker, "env-other");
+            await tracker.Container.Resolve<ManicTime.Client.Timelines.ILocalStoreTimelineService>().GetTimelinesAsync(CancellationToken.None);
+
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(tracker.DataFolder, "settings.json")));
+            Assert.Equal(new[] { "manictime/applications/Default", "ManicTime/Tags/Mine" },
+                settings["server"]["Timelines"].Select(t => t["SchemaName"] + "/" + t["Home"]));
+            Assert.Equal("other-applications", (string)settings["localStore.timelines"].Single(t => ((string)t["SchemaName"]).EndsWith("pplications"))["TimelineKey"]);
+        }
+
+        [Fact]
         public async Task AnUnknownEnvironmentFailsAndLeavesTheSettings()
         {
             var tracker = await StartAsync();

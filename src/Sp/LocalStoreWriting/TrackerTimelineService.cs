@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ManicTime.Client.Timelines;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Helpers;
 using Shared.Storage;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
@@ -42,7 +43,7 @@ namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting
             var timelines = new List<Timeline>();
             foreach (ChangeLogSchema schema in TrackedSchemas)
             {
-                string timelineKey = settings.First(s => s.SchemaName == schema.Type.Name).TimelineKey;
+                string timelineKey = settings.First(s => s.SchemaName.EqualsIgnoringCase(schema.Type.Name)).TimelineKey;
                 Timeline timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false)
                     ?? await CreateTimelineAsync(timelineKey, schema, cancellationToken).ConfigureAwait(false);
                 timelines.Add(timeline);
@@ -57,7 +58,7 @@ namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting
             {
                 LocalStoreTimeline[] settings = updater.GetLocalStoreTimelines();
                 LocalStoreTimeline[] missing = TrackedSchemas
-                    .Where(schema => settings.All(s => s.SchemaName != schema.Type.Name))
+                    .Where(schema => settings.All(s => !s.SchemaName.EqualsIgnoringCase(schema.Type.Name)))
                     .Select(schema => LocalStoreTimeline.Create(schema.Type.Name, Guid.NewGuid().ToString(), true, null))
                     .ToArray();
                 if (missing.Length == 0)

@@ -78,12 +78,14 @@ namespace ManicTime.Client.Tracker.Storage.Synchronization.DeviceTakeover
             // environment and the remote device has at least one timeline.
             var publishScreenshots = remoteScreenshotEnvironment != null && remoteSettingsTimelines.Any();
 
-            // A tag timeline already configured for this server is kept even though the remote
-            // device may not list it. SingleOrDefault throws if more than one tag entry exists.
+            // A tag timeline already configured for this server is kept, in place of the remote
+            // device's own tag entry if it lists one. SingleOrDefault throws if more than one tag
+            // entry exists.
             var existingTagSettings =
                 server.Timelines.SingleOrDefault(t => t.SchemaName.EqualsIgnoringCase(ChangeLogSchemas.Tag.Type.Name));
             if (existingTagSettings != null)
             {
+                remoteSettingsTimelines.RemoveAll(t => t.SchemaName.EqualsIgnoringCase(ChangeLogSchemas.Tag.Type.Name));
                 remoteSettingsTimelines.Add(existingTagSettings);
             }
 
@@ -149,7 +151,7 @@ namespace ManicTime.Client.Tracker.Storage.Synchronization.DeviceTakeover
             {
                 // Local timelines not in the takeover list keep their existing settings.
                 var localStoreTimelines =
-                    updater.GetLocalStoreTimelines().ToDictionary(t => t.SchemaName, t => t);
+                    updater.GetLocalStoreTimelines().ToDictionary(t => t.SchemaName, t => t, StringComparer.OrdinalIgnoreCase);
 
                 foreach (var t in takeoverTimelines)
                 {
