@@ -34,7 +34,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 		/// Filled once with the website and file folder ids of the document timeline; a non-empty
 		/// map means the lookup is done.
 		/// </summary>
-		private readonly Dictionary<string, int> FolderIdsByFolderKeys = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+		private readonly Dictionary<string, int> _folderIdsByFolderKeys = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 		private ChangeLogSchema[] _trackedSchemas = new ChangeLogSchema[] { };
 		/// <summary>
 		/// One LRU cache of up to 100 recent activities per timeline key, keyed by the activity's
@@ -81,7 +81,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 			{
 				// The folder ids are looked up once; InvalidateCache does not clear them, so they
 				// survive a reset.
-				if (FolderIdsByFolderKeys.Count > 0)
+				if (_folderIdsByFolderKeys.Count > 0)
 				{
 					return;
 				}
@@ -101,8 +101,8 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 					throw new Exception("File folder is not created.");
 				}
 
-				FolderIdsByFolderKeys.Add("ManicTime/WebSites", websiteFolderId.Value);
-				FolderIdsByFolderKeys.Add("ManicTime/Files", fileFolderId.Value);
+				_folderIdsByFolderKeys.Add("ManicTime/WebSites", websiteFolderId.Value);
+				_folderIdsByFolderKeys.Add("ManicTime/Files", fileFolderId.Value);
 			}
 		}
 
@@ -462,7 +462,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 				// A folder key with no known id leaves the folder id at 0, the int default, rather
 				// than null.
 				groupChange = _changeFactory.CreateDocumentGroupChange(timelineState.UpdateLastChangeId(), timelineState.UpdateLastEntityId(), group.Name,
-					group.Color.ToRgbString(), null, group.Icon16, group.Icon32, normalizedFolderKey == null ? (int?)null : FolderIdsByFolderKeys.GetValueOrDefault(normalizedFolderKey), group.Key, group.GroupType, group.FullPath);
+					group.Color.ToRgbString(), null, group.Icon16, group.Icon32, normalizedFolderKey == null ? (int?)null : _folderIdsByFolderKeys.GetValueOrDefault(normalizedFolderKey), group.Key, group.GroupType, group.FullPath);
 			}
 			else
 			{
