@@ -160,20 +160,20 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 					//
 					// Add all changes that were added in the background to local store
 					//
-					var timelineCacheTimeline = _timelineCache.GetValueOrDefault(timeline.TimelineKey);
+					var cachedTimeline = _timelineCache.GetValueOrDefault(timeline.TimelineKey);
 					// No cached snapshot means this is the first batch since start or
 					// invalidation, so there is nothing to catch up on.
-					if (timelineCacheTimeline != null && !Equals(timeline.GetLastChangeId(), timelineCacheTimeline.GetLastChangeId()))
+					if (cachedTimeline != null && !Equals(timeline.GetLastChangeId(), cachedTimeline.GetLastChangeId()))
 					{
 						// More than 10000 changes behind: reading the last 10000 changes is
 						// cheaper than paging through the whole gap.
-						if (timelineCacheTimeline.PrivateChangeLog?.CommitedRange != null && timeline.GetLastChangeId() != null && timelineCacheTimeline.GetLastChangeId() != null && timeline.GetLastChangeId().Sequence - timelineCacheTimeline.GetLastChangeId().Sequence > 10000)
+						if (cachedTimeline.PrivateChangeLog?.CommitedRange != null && timeline.GetLastChangeId() != null && cachedTimeline.GetLastChangeId() != null && timeline.GetLastChangeId().Sequence - cachedTimeline.GetLastChangeId().Sequence > 10000)
 						{
 							await InitializeTimelineCacheWithRecentChangesAsync(10000, timeline, timelineState, cancellationToken).ConfigureAwait(false);
 						}
 						else
 						{
-							await RefreshTimelineCacheAsync(timelineCacheTimeline, timeline, timelineState, cancellationToken).ConfigureAwait(false);
+							await RefreshTimelineCacheAsync(cachedTimeline, timeline, timelineState, cancellationToken).ConfigureAwait(false);
 						}
 					}
 				}
