@@ -264,7 +264,6 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 				if (cachedTimeline.GetLastChangeId() != null && cachedTimeline.PrivateChangeLogKey != null && cachedTimeline.PrivateChangeLogKey != timeline.PrivateChangeLogKey && !(await _timelineService.TimelineContainsChangeAsync(timeline.TimelineKey, cachedTimeline.GetLastChangeId(), cancellationToken).ConfigureAwait(false)))
 				{
 					fetchChangesAfterSequence = timeline.PrivateChangeLog.ContinuesFrom;
-					activityCache = _activityCache[timeline.TimelineKey];
 					foreach (var kv in activityCache.GetAll())
 					{
 						// Entries older than the continuation point are still valid; everything
