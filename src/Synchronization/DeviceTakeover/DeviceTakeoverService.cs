@@ -66,7 +66,7 @@ namespace ManicTime.Client.Tracker.Storage.Synchronization.DeviceTakeover
                 else
                 {
                     return TakeoverTimeline.CreateFromRemote(remoteTimelineResource);
-                };
+                }
             }).ToArray();
 
             // The server's timeline list is replaced by exactly the remote device's timelines,
@@ -135,9 +135,9 @@ namespace ManicTime.Client.Tracker.Storage.Synchronization.DeviceTakeover
                 ReplaceEnvironmentId = replaceEnvironmentId
             };
 
-            var putEnvironmentResponse =
+            var postEnvironmentResponse =
                 await httpClient.PostEnvironmentsAsync(environmentPostResource, cancellationToken).ConfigureAwait(false);
-            putEnvironmentResponse.EnsureSuccessStatusCode();
+            postEnvironmentResponse.EnsureSuccessStatusCode();
 
             return(timelinesResponse.Resource.Timelines, screenshotsResponse.Resource);
         }
@@ -157,9 +157,9 @@ namespace ManicTime.Client.Tracker.Storage.Synchronization.DeviceTakeover
                 {
                     // A new local timeline has no remote change id, so the parsed sequence is null
                     // and the timeline starts with no synced position.
-                    var rs = RandomSequence.Parse(t.RemoteTimeline?.LastChangeId)?.Sequence;
+                    var syncedSequence = RandomSequence.Parse(t.RemoteTimeline?.LastChangeId)?.Sequence;
                     localStoreTimelines[t.SchemaName] =
-                        LocalStoreTimeline.Create(t.SchemaName, t.TimelineKey, true, rs);
+                        LocalStoreTimeline.Create(t.SchemaName, t.TimelineKey, true, syncedSequence);
                 }
 
                 updater.SetLocalStoreTimelines(localStoreTimelines.Values.ToArray());
